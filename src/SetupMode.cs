@@ -1,0 +1,9 @@
+namespace SelreZo;
+
+/// <summary>Was der Setup-Assistent tut.</summary>
+public enum SetupMode
+{
+    Install,
+    Update,
+    Uninstall
+}
