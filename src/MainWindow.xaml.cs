@@ -66,7 +66,6 @@ public partial class MainWindow
                 break;
             case SetupMode.Update:
                 Heading.Text = $"AlsaTro wird auf {Installer.Version} aktualisiert";
-                ActionButton.Content = "Erneut versuchen";
                 ActionButton.Visibility = Visibility.Collapsed;
                 Loaded += async (_, _) => await RunAsync();
                 break;
