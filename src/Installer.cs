@@ -662,7 +662,7 @@ public static class Installer
         {
             Thread.Sleep(300);
         }
-        foreach (var process in AppProcesses(dirs).ToList()) // auch versteckte AeroMCs im Infobereich
+        foreach (var process in AppProcesses(dirs).ToList()) // auch versteckte AlsaTro im Infobereich
         {
             try
             {
